@@ -128,10 +128,12 @@ namespace Lordetro.Em2s.Application.DataPublication.Tests
             var port = Gateway.FreePort();
             using var factory = Gateway.Start(("Publication:Enabled", "false"), ("Publication:InternalUri", $"http://localhost:{port}"));
 
+            using var tcpClient = new TcpClient();
+
             var response = await factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync("/publication/");
 
             Assert.Equal(HttpStatusCode.BadGateway, response.StatusCode);
-            await Assert.ThrowsAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
+            await Assert.ThrowsAsync<SocketException>(() => tcpClient.ConnectAsync(IPAddress.Loopback, port));
         }
 
         [Fact]
