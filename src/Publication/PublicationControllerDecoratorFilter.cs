@@ -46,8 +46,13 @@ namespace Lordetro.Em2s.Application.DataPublication.Publication
                     else if (Regex.IsMatch(context.HttpContext.Request.Path, @"/api-docs/.*\.js(\.map)*"))
                     {
                         // Firefox does not detect .js files properly, tries to parse as text/js.
-                        if (string.Equals(context.HttpContext.Response.ContentType, "text/js"))
-                            context.HttpContext.Response.ContentType = "text/javascript";
+                        // The file result sets the response's content type, so it is replaced as the response starts.
+                        if (string.Equals(fileStreamResult.ContentType, "text/js"))
+                            context.HttpContext.Response.OnStarting(() =>
+                            {
+                                context.HttpContext.Response.ContentType = "text/javascript";
+                                return Task.CompletedTask;
+                            });
                         await PatchOauth2RedirectPathAsync(fileStreamResult, prefix);
                     }
                     else if (context.HttpContext.Request.Path == "/api-docs/index.html")
@@ -70,6 +75,7 @@ namespace Lordetro.Em2s.Application.DataPublication.Publication
         private static void WriteResponse(FileStreamResult result, string response)
         {
             var buffer = Encoding.UTF8.GetBytes(response);
+            result.FileStream.Dispose();
             result.FileStream = new MemoryStream(buffer);
         }
 
