@@ -99,7 +99,7 @@ namespace Lordetro.Em2s.Application.DataPublication.Publication
         {
             // A missing section yields a PublicationOptions with defaults, so the registered
             // options are never null.
-            var options = configuration.GetSection("Publication").Get<PublicationOptions>() ?? new PublicationOptions();
+            var options = configuration.GetSection(PublicationOptions.Key).Get<PublicationOptions>() ?? new PublicationOptions();
             // Registered as a fixed singleton; later configuration changes are not picked up.
             return services.AddSingleton(Options.Create(options));
         }
