@@ -54,12 +54,10 @@ namespace Lordetro.Em2s.Application.DataPublication.Publication
                 new PublicationRequestManagerOptions(options.Value.InternalUri));
             var publicationService = ServiceProvider.GetService<IPublicationService>();
             var publicationDataSamplesService = ServiceProvider.GetService<IPublicationDataSamplesService>();
-            var controller = new PublicationController(requestManager, controllerOptions, logger, publicationService, publicationDataSamplesService)
+            return new PublicationController(requestManager, controllerOptions, logger, publicationService, publicationDataSamplesService)
             {
                 ControllerContext = context
             };
-
-            return controller;
         }
 
         public void ReleaseController(ControllerContext context, object controller)

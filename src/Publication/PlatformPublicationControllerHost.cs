@@ -74,7 +74,7 @@ namespace Lordetro.Em2s.Application.DataPublication.Publication
 
         private IHost Create(Uri uri)
         {
-            var host = new HostBuilder()
+            return new HostBuilder()
                 .ConfigureHostConfiguration(builder =>
                 {
                     builder.AddConfiguration(configuration)
@@ -100,8 +100,6 @@ namespace Lordetro.Em2s.Application.DataPublication.Publication
                 })
                 .UseSerilog()
                 .Build();
-
-            return host;
         }
     }
 }
