@@ -29,7 +29,7 @@ namespace Lordetro.Em2s.Application.DataPublication.Configuration
                        ;
                 // TimeSeriesPublishFilter is registered with no form metadata changes.
                 service.ForType<TimeSeriesPublishFilter>();
-            };
+            }
         }
     }
 }
